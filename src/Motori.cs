@@ -86,7 +86,7 @@ namespace SeldeZa {
     }
 
     // tipoScan = 3 personalizzata (usa percorsi), 2 completa, 1 rapida; -DisableRemediation = prima solo elenca
-    public static List<Trovato> DefenderScansiona(IEnumerable<string> percorsi, Lavoro l, int tipo = 3) {
+    public static List<Trovato> DefenderScansiona(IEnumerable<string> percorsi, Lavoro l = null, int tipo = 3) {
       var li = new List<Trovato>(); string mp = MpCmdRun; if (mp == null) return li;
       // Quick and full scans ignore the paths: a single null entry makes the loop run exactly once
       // with no -File argument.

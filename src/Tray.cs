@@ -42,7 +42,7 @@ namespace SeldeZa
         }
 
         /// Avviso nell'angolo. Quelli non gravi si possono disattivare (modalità gioco).
-        public static void Avviso(string titolo, string testo, bool grave, string pagina = null)
+        public static void Avviso(string titolo, string testo, bool grave = false, string pagina = null)
         {
             ultimaPagina = pagina;
             if (!grave && Convert.ToBoolean(Imp.Leggi("modalitaGioco") ?? false)) return;
