@@ -16,7 +16,7 @@ namespace SeldeZa
     /// </summary>
     public static class Aggiornamenti
     {
-        const string UrlAgg = "https://aggiornamenti.example/antivirus/";
+        static string UrlAgg { get { return Convert.ToString(Imp.Leggi("urlAggiornamenti") ?? "https://aggiornamenti.example/antivirus/"); } }
         const string Versione = "1.0.0";
 
         // --- aggiornamento automatico: ogni 10 minuti controlla se è ora ---

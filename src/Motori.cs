@@ -184,7 +184,7 @@ namespace SeldeZa {
       string url;
       using (var w = new WebClient()) {
         w.Headers["User-Agent"] = "SeldeZa/1.0.0";
-        string info = w.DownloadString("https://api.github.com/repos/Cisco-Talos/clamav/releases/latest");
+        string info = w.DownloadString(Convert.ToString(Imp.Leggi("urlClamAV") ?? "https://api.github.com/repos/Cisco-Talos/clamav/releases/latest"));
         var mt = Regex.Match(info, "\"browser_download_url\"\\s*:\\s*\"([^\"]+win\\.x64\\.zip)\"");
         if (!mt.Success) throw new Exception("Non trovo il pacchetto di ClamAV per Windows");
         url = mt.Groups[1].Value;

@@ -52,7 +52,7 @@ namespace SeldeZa
             {
                 // Download fills only the first 90% of progress, leaving room for extraction.
                 wc.DownloadProgressChanged += (s, e) => l.Prog = e.ProgressPercentage / 100.0 * 0.9;
-                wc.DownloadFileTaskAsync("https://dl.google.com/android/repository/platform-tools-latest-windows.zip", zip).Wait();
+                wc.DownloadFileTaskAsync(Convert.ToString(Imp.Leggi("urlStrumentiAndroid") ?? "https://dl.google.com/android/repository/platform-tools-latest-windows.zip"), zip).Wait();
             }
             l.Msg = "Estraggo…";
             // The old folder is removed before extraction because ExtractToDirectory fails on
