@@ -135,5 +135,74 @@ namespace SeldeZa.Tests
             Assert.True(File.Exists(fuori));
             Assert.False(File.Exists(Path.Combine(App.DirQuarantena, id2 + ".q")));
         }
+
+        [Fact]
+        public void DueMotoriSulloStessoFileDannoUnSoloTrovato()
+        {
+            string f = Path.Combine(Ambiente.Cartella("due-motori"), "eicar.com");
+            File.WriteAllText(f, @"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*");
+            var j = Ambiente.Lavoro("scansione/avvia", new { tipo = "personalizzata", percorsi = new[] { f }, motori = new[] { "mibevo", "defender" } });
+            var t = Ambiente.Elenco(Risultato(j)["trovati"]).Single();
+            Assert.Equal("Firme MIBEVO", t["Motore"]);
+            Assert.EndsWith(" · anche Microsoft Defender: Virus:DOS/EICAR_Test_File", (string)t["Motivo"]);
+        }
+
+        [Fact]
+        public void LaLicenzaBloccataFermaProtezioneScansionePianificataEAggiornamento()
+        {
+            ProtezioneTests.Accendi();
+            try
+            {
+                // l'aggiornamento automatico, se partisse, resterebbe su questo computer
+                Ambiente.Chiama("impostazioni/salva", new { chiave = "urlAggiornamenti", valore = "http://127.0.0.1:9/" });
+                Ambiente.Chiama("impostazioni/salva", new { chiave = "aggUltimo", valore = (string)null });
+                Ambiente.Chiama("licenza/stato", new { bloccata = true, stato = "scaduta", scade = "2026-01-01" });
+                var p = Ambiente.Chiama("protezione");
+                Assert.True((bool)p["scaduta"]);
+                Assert.Empty((System.Collections.IEnumerable)p["cartelle"]);
+                var o = Ambiente.Chiama("panoramica");
+                Assert.Equal("rischio", o["stato"]);
+                Assert.Equal("licenza", Ambiente.Elenco(o["problemi"]).First()["id"]);
+
+                Scansione.Pianificata("rapida");
+                Assert.Contains("Scansione pianificata saltata: licenza scaduta", File.ReadAllText(Path.Combine(App.DirDati, "registro.log")));
+                Aggiornamenti.AvviaAutomatico(); // il primo giro è dopo un minuto
+                System.Threading.Thread.Sleep(65000);
+                Assert.Null(Imp.Leggi("aggUltimo"));
+
+                Ambiente.Chiama("licenza/stato", new { bloccata = false, stato = "attiva", scade = "2027-01-01" });
+                p = Ambiente.Chiama("protezione");
+                Assert.False((bool)p["scaduta"]);
+                Assert.NotEmpty((System.Collections.IEnumerable)p["cartelle"]);
+                Assert.Equal("Licenza attiva: protezione ripartita", Eventi.Tutti().First()["titolo"]);
+            }
+            finally
+            {
+                Ambiente.Chiama("licenza/stato", new { bloccata = false, stato = "attiva", scade = "2027-01-01" });
+                ProtezioneTests.Spegni();
+            }
+        }
+
+        [Fact]
+        public void LaScansionePianificataMetteInQuarantenaIGraviEAvvisa()
+        {
+            string dir = Ambiente.Cartella("pianificata"), grave = Path.Combine(dir, "fattura.pdf.exe"), lieve = Path.Combine(dir, "salvaschermo.scr");
+            File.WriteAllText(grave, "MZ " + Guid.NewGuid());
+            File.WriteAllText(lieve, "x " + Guid.NewGuid());
+            Scansione.Pianificata("rapida");
+            Assert.False(File.Exists(grave));
+            Assert.True(File.Exists(lieve));
+            Assert.Contains(Ambiente.Elenco(Ambiente.Chiama("quarantena")["lista"]), q => (string)q["originale"] == grave);
+            var u = Ambiente.Elenco(Ambiente.Chiama("scansione/ultima")["trovati"]).Select(x => (string)x["File"]).ToList();
+            Assert.Contains(lieve, u);
+            Assert.DoesNotContain(grave, u);
+
+            string avviso = Path.Combine(App.DirDati, "notifica.json");
+            var n = App.Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(avviso));
+            Assert.StartsWith("Scansione pianificata: ", (string)n["titolo"]);
+            Assert.Contains("messe in quarantena", (string)n["testo"]);
+            Notifica.Controlla();
+            Assert.False(File.Exists(avviso));
+        }
     }
 }

@@ -150,5 +150,13 @@ namespace SeldeZa.Tests
             Assert.True((bool)Ambiente.Chiama("eventi/svuota")["ok"]);
             Assert.Empty(Lista(Ambiente.Chiama("eventi")["tutti"]));
         }
+
+        [Fact]
+        public void OreDegliAggiornamentiTraUnoEVentiquattro()
+        {
+            Assert.Equal(24, Ambiente.Chiama("aggiornamenti/imposta", new { ore = 100 })["aggiornaOre"]);
+            Assert.Equal(1, Ambiente.Chiama("aggiornamenti/imposta", new { ore = 0 })["aggiornaOre"]);
+            Assert.Equal(6, Ambiente.Chiama("aggiornamenti/imposta", new { ore = 6 })["aggiornaOre"]);
+        }
     }
 }
