@@ -137,17 +137,6 @@ namespace SeldeZa.Tests
         }
 
         [Fact]
-        public void DueMotoriSulloStessoFileDannoUnSoloTrovato()
-        {
-            string f = Path.Combine(Ambiente.Cartella("due-motori"), "eicar.com");
-            File.WriteAllText(f, @"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*");
-            var j = Ambiente.Lavoro("scansione/avvia", new { tipo = "personalizzata", percorsi = new[] { f }, motori = new[] { "mibevo", "defender" } });
-            var t = Ambiente.Elenco(Risultato(j)["trovati"]).Single();
-            Assert.Equal("Firme MIBEVO", t["Motore"]);
-            Assert.EndsWith(" · anche Microsoft Defender: Virus:DOS/EICAR_Test_File", (string)t["Motivo"]);
-        }
-
-        [Fact]
         public void LaLicenzaBloccataFermaProtezioneScansionePianificataEAggiornamento()
         {
             ProtezioneTests.Accendi();

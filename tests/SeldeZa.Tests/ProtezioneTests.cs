@@ -21,7 +21,8 @@ namespace SeldeZa.Tests
         internal static void Accendi()
         {
             Protezione.Avvia();
-            Integrazione.MenuContestuale(false); // le chiavi del primo avvio non restano nel registro
+            // il primo avvio scrive il menu nel registro e l'attività all'accesso: non restano
+            Integrazione.MenuContestuale(false); Integrazione.AvvioConWindows(false);
             Ambiente.Chiama("protezione/imposta", new { chiave = "tempoReale", valore = true });
         }
         internal static void Spegni()
