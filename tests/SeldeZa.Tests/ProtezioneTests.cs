@@ -28,6 +28,7 @@ namespace SeldeZa.Tests
         internal static void Spegni()
         {
             Protezione.Imposta("tempoReale", false);
+            Imp.Scrivi("tempoReale", null); // come prima del test: acceso per impostazione, senza guardie
             try { Directory.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "!MIBEVO-esca-non-toccare"), true); } catch { }
         }
         // un rename vero, come quello di un ransomware: File.Move sotto Mono copia e cancella
