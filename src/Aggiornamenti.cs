@@ -23,10 +23,11 @@ namespace SeldeZa
         static Timer t;
         /// <summary>
         /// Volatile so the timer thread and manual runs see the flag the moment another run sets
-        /// it; the check and set in Esegui are separate steps, so two runs starting together can
-        /// both pass.
+        /// it; Esegui checks and sets it under lkCorso, so of two runs starting together only one
+        /// passes.
         /// </summary>
         static volatile bool inCorso;
+        static readonly object lkCorso = new object();
         public static void AvviaAutomatico()
         {
             // First tick after one minute, then every ten minutes; each tick only decides whether
@@ -96,8 +97,7 @@ namespace SeldeZa
         {
             // A second concurrent call fails here instead of overwriting files another run is
             // writing.
-            if (inCorso) throw new Exception("Aggiornamento già in corso");
-            inCorso = true;
+            lock (lkCorso) { if (inCorso) throw new Exception("Aggiornamento già in corso"); inCorso = true; }
             var esito = new Dictionary<string, object>();
             try
             {

@@ -91,12 +91,12 @@ namespace SeldeZa
             Directory.CreateDirectory(DirLocale);
             if (IsAdmin())
             {
-                /// I processi normali devono poter scrivere nella cartella dei dati,
-                /// per esempio la richiesta di analizzare un file.
+                /// I processi normali devono poter creare file nella cartella dei dati,
+                /// per esempio la richiesta di analizzare un file; quelli che ci sono restano loro vietati.
                 try
                 {
                     var da = Directory.GetAccessControl(DirDati);
-                    da.AddAccessRule(new FileSystemAccessRule(new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.AuthenticatedUserSid, null), FileSystemRights.Modify, System.Security.AccessControl.InheritanceFlags.ContainerInherit | System.Security.AccessControl.InheritanceFlags.ObjectInherit, System.Security.AccessControl.PropagationFlags.None, System.Security.AccessControl.AccessControlType.Allow));
+                    da.AddAccessRule(new FileSystemAccessRule(new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.AuthenticatedUserSid, null), FileSystemRights.CreateFiles, System.Security.AccessControl.InheritanceFlags.None, System.Security.AccessControl.PropagationFlags.None, System.Security.AccessControl.AccessControlType.Allow));
                     Directory.SetAccessControl(DirDati, da);
                 }
                 catch { }
@@ -125,7 +125,7 @@ namespace SeldeZa
                 try
                 {
                     mux.ReleaseMutex(); mux.Dispose();
-                    string argomenti = string.Join(" ", Array.ConvertAll(args, x => "\"" + x + "\""));
+                    string argomenti = string.Join(" ", Array.ConvertAll(args, x => "\"" + x + new string('\\', x.Length - x.TrimEnd('\\').Length) + "\""));
                     Process.Start(new ProcessStartInfo(Application.ExecutablePath, argomenti) { Verb = "runas", UseShellExecute = true });
                     return;
                 }

@@ -61,7 +61,7 @@ namespace SeldeZa {
       bool nelFinto = basso.StartsWith(Win + "\\");     // cartella di Windows
       // Matches only files under a "\temp\" folder or directly in the risky folder's root:
       // "...\appdata\roaming\x.exe" counts, a deeper subfolder does not.
-      bool aRischio = Rischio.Any(r => basso.StartsWith(r) && (basso.Contains("\\temp\\") || basso.Split('\\').Length <= r.Split('\\').Length + 1)); // temp o radice di AppData
+      bool aRischio = Rischio.Any(r => basso.StartsWith(r) && (basso.Contains("\\temp\\") || basso.Split('\\').Length <= r.Split('\\').Length)); // temp o radice di AppData
       bool inAvvio = Avvio.Any(r => basso.StartsWith(r)) || contesto == "avvio";
       bool eseguibile = Eseguibili.Contains(ext), script_ = Script.Contains(ext);
       string senza = Path.GetFileNameWithoutExtension(nome).ToLowerInvariant();

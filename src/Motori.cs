@@ -97,7 +97,7 @@ namespace SeldeZa {
         if (l != null && p != null) l.Msg = "Microsoft Defender controlla: " + p;
         // A trailing backslash is trimmed and then added back as a double backslash, so that a
         // path like C:\ does not end in \" and escape the closing quote.
-        string arg = tipo == 3 ? "-Scan -ScanType 3 -File \"" + p.TrimEnd('\\') + (p.EndsWith("\\") ? "\\" : "") + "\" -DisableRemediation"
+        string arg = tipo == 3 ? "-Scan -ScanType 3 -File \"" + p.TrimEnd('\\') + (p.EndsWith("\\") ? "\\\\" : "") + "\" -DisableRemediation"
                                : "-Scan -ScanType " + tipo + " -DisableRemediation";
         // A full scan may run for up to 6 hours (21,600,000 ms); the other scan types stop after 1
         // hour per path.
@@ -149,7 +149,7 @@ namespace SeldeZa {
     public static object DefenderOffline() {
       if (!App.IsAdmin()) return new { errore = "Serve avviare il programma come amministratore" };
       string o = Cmd.PowerShell("try{Start-MpWDOScan -ErrorAction Stop;'ok'}catch{$_.Exception.Message}", 60000);
-      Eventi.Aggiungi("scansione", "Scansione offline di Microsoft Defender avviata", "Il PC si riavvia e controlla il disco prima di Windows (circa 15 minuti).", "info");
+      if (o.Trim().EndsWith("ok")) Eventi.Aggiungi("scansione", "Scansione offline di Microsoft Defender avviata", "Il PC si riavvia e controlla il disco prima di Windows (circa 15 minuti).", "info");
       return new { ok = o.Trim().EndsWith("ok"), messaggio = o.Trim() };
     }
 

@@ -27,7 +27,7 @@ namespace SeldeZa {
             }
         }
         static void FermaProcessi(string path) {
-            foreach (var p in Process.GetProcesses()) {
+            foreach (var p in Process.GetProcesses()) using (p) {
                 try {
                     // MainModule throws for processes that are protected or of a different
                     // bitness; the empty catch skips those rather than aborting the loop.

@@ -128,10 +128,9 @@ namespace SeldeZa
 
         public static void Esegui(Lavoro l, string tipo, List<string> percorsi, List<string> motori)
         {
-            // The check and the set are separate steps; the finally block always clears the flag,
-            // even when the scan throws.
-            if (InCorso) throw new Exception("C'è già una scansione in corso");
-            InCorso = true;
+            // The check and the set happen together under the lock; the finally block always clears
+            // the flag, even when the scan throws.
+            lock (lk) { if (InCorso) throw new Exception("C'è già una scansione in corso"); InCorso = true; }
             try { EseguiDentro(l, tipo, percorsi, motori); } finally { InCorso = false; }
         }
         static void EseguiDentro(Lavoro l, string tipo, List<string> percorsi, List<string> motori)

@@ -266,9 +266,10 @@ namespace SeldeZa
         {
             lock (lk)
             {
-                Tutte()[k] = v;
-                // The whole set is rewritten on every change; a failed write keeps the change in
-                // memory only.
+                // A changed copy replaces the set, so a caller still reading or serializing the old
+                // one never sees it change. The whole set is rewritten on every change; a failed
+                // write keeps the change in memory only.
+                d = new Dictionary<string, object>(Tutte()) { [k] = v };
                 try { File.WriteAllText(File_, App.Json.Serialize(d)); } catch { }
             }
         }
@@ -279,7 +280,7 @@ namespace SeldeZa
         static string File_ { get { return Path.Combine(App.DirDati, "eventi.json"); } }
         static readonly object lk = new object();
 
-        public static List<Dictionary<string, object>> Tutti()
+        public static List<Dictionary<string, object>> Tutti(bool perAggiungere = false)
         {
             lock (lk)
             {
@@ -289,6 +290,9 @@ namespace SeldeZa
                         return App.Json.Deserialize<List<Dictionary<string, object>>>(
                             File.ReadAllText(File_, Encoding.UTF8)) ?? new List<Dictionary<string, object>>();
                 }
+                // A file that exists but cannot be read gives no list to add to, so the history
+                // it holds is not overwritten.
+                catch (Exception e) when (perAggiungere && (e is IOException || e is UnauthorizedAccessException)) { return null; }
                 catch { }
                 return new List<Dictionary<string, object>>();
             }
@@ -299,7 +303,8 @@ namespace SeldeZa
             {
                 // Each addition reads the whole file, prepends the newest event and rewrites it,
                 // so the list stays newest-first and capped at 800 entries.
-                List<Dictionary<string, object>> tutti = Tutti();
+                List<Dictionary<string, object>> tutti = Tutti(true);
+                if (tutti == null) return;
                 tutti.Insert(0, new Dictionary<string, object>
                 {
                     {"data", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")}, {"tipo", tipo},
@@ -363,9 +368,10 @@ namespace SeldeZa
                     if (DateTime.Now > fine || (l != null && l.Annulla))
                     { try { p.Kill(); } catch { } scaduto = true; break; }
                 }
-                // After exit or kill, a short extra wait lets the asynchronous readers flush the
-                // last output lines into the buffer.
-                try { p.WaitForExit(2000); } catch { }
+                // After an exit the untimed wait also waits for the asynchronous readers to reach
+                // the end of the output; after a kill a short extra wait lets them flush the last
+                // lines into the buffer.
+                try { if (scaduto) p.WaitForExit(2000); else p.WaitForExit(); } catch { }
                 // When the process was killed for timeout or cancel the exit code stays -1, so
                 // callers can tell it apart from a real exit code.
                 try { if (!scaduto) codice = p.ExitCode; } catch { }

@@ -56,7 +56,9 @@ namespace SeldeZa
             }
             l.Msg = "Estraggo…";
             // The old folder is removed before extraction because ExtractToDirectory fails on
-            // files that already exist.
+            // files that already exist; the adb server started earlier is stopped first, since
+            // its running adb.exe cannot be deleted.
+            if (File.Exists(Adb)) Esegui(null, "kill-server", 30000);
             if (Directory.Exists(Dir)) Directory.Delete(Dir, true);
             System.IO.Compression.ZipFile.ExtractToDirectory(zip, App.DirDati);
             File.Delete(zip);

@@ -79,6 +79,7 @@ namespace SeldeZa
         static readonly List<FileSystemWatcher> g = new List<FileSystemWatcher>();
         static readonly ConcurrentQueue<DateTime> modifiche = new ConcurrentQueue<DateTime>();
         static DateTime ultimoAllarme = DateTime.MinValue;
+        static readonly object lkAllarme = new object();
         static string DirEsca { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "!MIBEVO-esca-non-toccare"); } }
         public static void Riavvia(bool on)
         {
@@ -156,8 +157,7 @@ namespace SeldeZa
             // Alarms closer than 30 seconds to the previous one are ignored. One burst of renames
             // or bait edits fires many events, and without this each would kill processes and show
             // a notification again.
-            if ((DateTime.Now - ultimoAllarme).TotalSeconds < 30) return;
-            ultimoAllarme = DateTime.Now;
+            lock (lkAllarme) { if ((DateTime.Now - ultimoAllarme).TotalSeconds < 30) return; ultimoAllarme = DateTime.Now; }
             var fermati = Imp.Si("ransomwareBlocca", true) ? FermaSospetti() : new List<string>();
             Eventi.Aggiungi("minaccia", "ALLARME RANSOMWARE", motivo + (fermati.Count > 0 ? " · Fermati e messi in quarantena: " + String.Join(", ", fermati) : " · Nessun programma sospetto trovato da fermare"), "alto");
             Tray.Avviso("Possibile ransomware!", motivo + (fermati.Count > 0 ? "\nFermati: " + String.Join(", ", fermati) : "\nScollega internet e apri l'antivirus."), true, "ransomware");
@@ -185,7 +185,7 @@ namespace SeldeZa
                     string f = p.MainModule.FileName, fl = f.ToLowerInvariant();
                     // Paths under Windows, Program Files and Program Files (x86) are never killed.
                     // The comparison is done on lower-cased prefixes.
-                    if (fl.StartsWith(win) || fl.StartsWith(pf) || fl.StartsWith(pf86)) continue;
+                    if (fl.StartsWith(win + Path.DirectorySeparatorChar) || fl.StartsWith(pf + Path.DirectorySeparatorChar) || fl.StartsWith(pf86 + Path.DirectorySeparatorChar)) continue;
                     // Programs with a valid signature are spared. A process is killed only when it
                     // is unsigned, recent and outside the system folders.
                     if (Firma.Verifica(f).Valida) continue;

@@ -31,7 +31,7 @@ namespace Sostituti
             }
             switch (args[0])
             {
-                case "start-server": return 0;
+                case "start-server": case "kill-server": return 0;
                 case "devices":
                     Console.WriteLine("List of devices attached");
                     Console.WriteLine(t["seriale"] + "\tdevice model:" + ((string)t["modello"]).Replace(' ', '_') + " transport_id:1");

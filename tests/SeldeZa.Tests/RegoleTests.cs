@@ -101,6 +101,9 @@ namespace SeldeZa.Tests
             var err = fine(Lavori.Avvia(l => { throw new Exception("rotto"); }));
             Assert.Equal("err", err["cosa"]);
             Assert.Equal("rotto", err["msg"]);
+
+            // l'uscita di un programma si legge fino all'ultima riga, anche quando è lunga
+            Assert.Equal("300000", Cmd.Righe(Cmd.Esegui("seq", "1 300000")).Last());
         }
 
         [Fact]
@@ -137,6 +140,10 @@ namespace SeldeZa.Tests
             {
                 Ambiente.Chiama("impostazioni/salva", new { chiave = "menuContestuale", valore = true });
                 Assert.Equal(true, Ambiente.Chiama("impostazioni")["menuContestuale"]);
+                // l'elenco mentre un'altra richiesta salva un'impostazione
+                var salva = new System.Threading.Thread(() => { for (int i = 0; i < 2000; i++) Imp.Scrivi("prova", i); });
+                salva.Start();
+                while (salva.IsAlive) Ambiente.Chiama("impostazioni");
                 using (var k = Registry.CurrentUser.OpenSubKey(chiave + @"\command"))
                     Assert.EndsWith("\" /scanfile \"%1\"", (string)k.GetValue(""));
                 Assert.NotNull(Registry.CurrentUser.OpenSubKey(@"Software\Classes\Drive\shell\SeldeZa"));
@@ -146,6 +153,9 @@ namespace SeldeZa.Tests
             finally { Integrazione.MenuContestuale(false); }
 
             Eventi.Aggiungi("info", "Evento di prova", "");
+            // un altro programma tiene il file aperto senza lasciarlo leggere: lo storico resta
+            using (new FileStream(Path.Combine(App.DirDati, "eventi.json"), FileMode.Open, FileAccess.Read, FileShare.Write))
+                Eventi.Aggiungi("info", "Con il file occupato", "");
             Assert.Equal("Evento di prova", Ambiente.Elenco(Ambiente.Chiama("eventi")["tutti"]).First()["titolo"]);
             Assert.True((bool)Ambiente.Chiama("eventi/svuota")["ok"]);
             Assert.Empty(Lista(Ambiente.Chiama("eventi")["tutti"]));

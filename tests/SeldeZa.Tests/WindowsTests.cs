@@ -65,6 +65,8 @@ namespace SeldeZa.Tests
 
             string f = Eicar(Ambiente.Cartella("storico"));
             Assert.Single(Motori.DefenderScansiona(new[] { Path.GetDirectoryName(f) }));
+            // una cartella scritta con la barra in fondo, come C:\
+            Assert.Single(Motori.DefenderScansiona(new[] { Path.GetDirectoryName(f) + "\\" }));
             var s = (Dictionary<string, object>)Ambiente.Lavoro("defender/storico")["risultato"];
             var v = Ambiente.Elenco(s["voci"]).First(x => (string)x["file"] == f);
             Assert.Equal("Virus:DOS/EICAR_Test_File", v["nome"]);
