@@ -149,8 +149,9 @@ namespace SeldeZa {
     public static object DefenderOffline() {
       if (!App.IsAdmin()) return new { errore = "Serve avviare il programma come amministratore" };
       string o = Cmd.PowerShell("try{Start-MpWDOScan -ErrorAction Stop;'ok'}catch{$_.Exception.Message}", 60000);
-      if (o.Trim().EndsWith("ok")) Eventi.Aggiungi("scansione", "Scansione offline di Microsoft Defender avviata", "Il PC si riavvia e controlla il disco prima di Windows (circa 15 minuti).", "info");
-      return new { ok = o.Trim().EndsWith("ok"), messaggio = o.Trim() };
+      bool ok = o.Trim().EndsWith("ok");
+      if (ok) Eventi.Aggiungi("scansione", "Scansione offline di Microsoft Defender avviata", "Il PC si riavvia e controlla il disco prima di Windows (circa 15 minuti).", "info");
+      return new { ok, messaggio = o.Trim() };
     }
 
     public static object DefenderStorico() {
