@@ -90,12 +90,12 @@ namespace SeldeZa
             Directory.CreateDirectory(DirLocale);
             if (IsAdmin())
             {
-                /// I processi normali devono poter creare file nella cartella dei dati,
-                /// per esempio la richiesta di analizzare un file; quelli che ci sono restano loro vietati.
+                // I processi normali devono poter creare file nella cartella dei dati,
+                // per esempio la richiesta di analizzare un file; quelli che ci sono restano loro vietati.
                 try
                 {
                     var da = Directory.GetAccessControl(DirDati);
-                    da.AddAccessRule(new FileSystemAccessRule(new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.AuthenticatedUserSid, null), FileSystemRights.CreateFiles, System.Security.AccessControl.InheritanceFlags.None, System.Security.AccessControl.PropagationFlags.None, System.Security.AccessControl.AccessControlType.Allow));
+                    da.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), FileSystemRights.CreateFiles, InheritanceFlags.None, PropagationFlags.None, AccessControlType.Allow));
                     Directory.SetAccessControl(DirDati, da);
                 }
                 catch { }
@@ -116,9 +116,9 @@ namespace SeldeZa
             bool primo;
             try { mux = new Mutex(true, "SeldeZa_1", out primo); }
             catch (UnauthorizedAccessException) { mux = null; primo = false; }
-            /// Se il programma non è in esecuzione, si tenta l'avvio elevato: la
-            /// protezione gira come amministratore. Con /utente o /test si resta
-            /// senza elevazione; se l'avvio elevato fallisce si prosegue qui.
+            // Se il programma non è in esecuzione, si tenta l'avvio elevato: la
+            // protezione gira come amministratore. Con /utente o /test si resta
+            // senza elevazione; se l'avvio elevato fallisce si prosegue qui.
             if (primo && !IsAdmin() && !Array.Exists(args, a => a.Equals("/utente", StringComparison.OrdinalIgnoreCase) || a.Equals("/test", StringComparison.OrdinalIgnoreCase)))
             {
                 try
@@ -144,8 +144,8 @@ namespace SeldeZa
             {
                 try { File.WriteAllText(Path.Combine(DirDati, "richiesta.txt"), daInvio); } catch { }
             }
-            /// Modalità di prova: avvia solo il server HTTP e scrive porta e token
-            /// in test.txt, senza aprire la finestra.
+            // Modalità di prova: avvia solo il server HTTP e scrive porta e token
+            // in test.txt, senza aprire la finestra.
             if (Array.Exists(args, a => a.Equals("/test", StringComparison.OrdinalIgnoreCase)))
             {
                 Token = Guid.NewGuid().ToString("N");
@@ -168,7 +168,7 @@ namespace SeldeZa
             f.MinimumSize = new Size(980, 640);
             f.StartPosition = FormStartPosition.CenterScreen;
             f.BackColor = Ui.ScuroAttivo() ? Color.FromArgb(32, 32, 32) : Color.FromArgb(243, 243, 243);
-            /// Icona della finestra: quella dell'eseguibile.
+            // Icona della finestra: quella dell'eseguibile.
             try { f.Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
             f.HandleCreated += delegate { Ui.BarraScura(f.Handle); };
             IntPtr maniglia = f.Handle; GC.KeepAlive(maniglia);
@@ -178,8 +178,8 @@ namespace SeldeZa
             Aggiornamenti.AvviaAutomatico();
             f.FormClosing += delegate (object s, FormClosingEventArgs e)
             {
-                /// Con la protezione in tempo reale si resta in tray anche
-                /// se l'utente chiude la finestra.
+                // Con la protezione in tempo reale si resta in tray anche
+                // se l'utente chiude la finestra.
                 if (!Uscita && e.CloseReason == CloseReason.UserClosing && Protezione.Attiva)
                 {
                     e.Cancel = true;
@@ -191,12 +191,12 @@ namespace SeldeZa
                     }
                 }
             };
-            /// In ascolto dell'istanza successiva: se qualcuno rilancia il
-            /// programma (per esempio dal collegamento sul desktop),
-            /// riappare la finestra invece di un secondo processo.
-            var sicurezza = new System.Security.AccessControl.EventWaitHandleSecurity();
-            sicurezza.AddAccessRule(new System.Security.AccessControl.EventWaitHandleAccessRule(new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.AuthenticatedUserSid, null), EventWaitHandleRights.Modify | EventWaitHandleRights.Synchronize, System.Security.AccessControl.AccessControlType.Allow));
-            sicurezza.AddAccessRule(new System.Security.AccessControl.EventWaitHandleAccessRule(new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.BuiltinAdministratorsSid, null), EventWaitHandleRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+            // In ascolto dell'istanza successiva: se qualcuno rilancia il
+            // programma (per esempio dal collegamento sul desktop),
+            // riappare la finestra invece di un secondo processo.
+            var sicurezza = new EventWaitHandleSecurity();
+            sicurezza.AddAccessRule(new EventWaitHandleAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), EventWaitHandleRights.Modify | EventWaitHandleRights.Synchronize, AccessControlType.Allow));
+            sicurezza.AddAccessRule(new EventWaitHandleAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), EventWaitHandleRights.FullControl, AccessControlType.Allow));
             bool nuovo;
             var segnale = new EventWaitHandle(false, EventResetMode.AutoReset, "SeldeZa_Mostra", out nuovo, sicurezza);
             new Thread(delegate () { while (true) { segnale.WaitOne(); Ui.Mostra(null); } }) { IsBackground = true }.Start();

@@ -54,7 +54,7 @@ namespace SeldeZa {
     /// treats the file as a startup item; "processo" forces the signature check.
     /// </summary>
     public static Trovato Valuta(string path, string contesto = null) {
-      System.IO.FileInfo fi; try { fi = new System.IO.FileInfo(path); if (!fi.Exists) return null; } catch { return null; }
+      FileInfo fi; try { fi = new FileInfo(path); if (!fi.Exists) return null; } catch { return null; }
       string nome = fi.Name, ext = fi.Extension, basso = path.ToLowerInvariant();
       var motivi = new List<string>(); int punti = 0;
       // --- posizione e nome del file ---
@@ -70,7 +70,7 @@ namespace SeldeZa {
         if (Finte.Any(f => senza.EndsWith(f))) { punti += 75; motivi.Add("Doppia estensione: sembra un " + Path.GetExtension(senza).TrimStart('.').ToUpper() + " ma è un programma"); }
         // A right-to-left override character or six or more spaces before the final extension both
         // hide the true extension in Explorer.
-        if (nome.Contains("\u202E") || System.Text.RegularExpressions.Regex.IsMatch(nome, @"\s{6,}\.\w+$")) { punti += 60; motivi.Add("Nome costruito per nascondere l'estensione vera"); }
+        if (nome.Contains("\u202E") || Regex.IsMatch(nome, @"\s{6,}\.\w+$")) { punti += 60; motivi.Add("Nome costruito per nascondere l'estensione vera"); }
       }
       if (eseguibile && Firme.NomiSistema.Contains(nome) && !nelFinto) { punti += 70; motivi.Add("Ha il nome di un file di Windows (" + nome + ") ma si trova fuori dalla cartella di Windows"); }
       if (ext.Equals(".scr", StringComparison.OrdinalIgnoreCase) || ext.Equals(".pif", StringComparison.OrdinalIgnoreCase))
@@ -136,9 +136,9 @@ namespace SeldeZa {
     public static Tuple<int, string> Zona(string path) {
       try {
         string s = Ads.Leggi(path, "Zone.Identifier"); if (s == null) return Tuple.Create(0, (string)null);
-        var zm = System.Text.RegularExpressions.Regex.Match(s, @"ZoneId=(\d)");
-        var hm = System.Text.RegularExpressions.Regex.Match(s, @"HostUrl=(\S+)");
-        var rm = System.Text.RegularExpressions.Regex.Match(s, @"ReferrerUrl=(\S+)");
+        var zm = Regex.Match(s, @"ZoneId=(\d)");
+        var hm = Regex.Match(s, @"HostUrl=(\S+)");
+        var rm = Regex.Match(s, @"ReferrerUrl=(\S+)");
         return Tuple.Create(zm.Success ? int.Parse(zm.Groups[1].Value) : 0, hm.Success ? hm.Groups[1].Value : (rm.Success ? rm.Groups[1].Value : null));
       } catch { return Tuple.Create(0, (string)null); }
     }

@@ -62,8 +62,8 @@ namespace SeldeZa {
         var r = new Req(d);
         var h = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         object hobj;
-        if (d.TryGetValue("hash", out hobj) && hobj is Dictionary<string, object>)
-          foreach (var p in (Dictionary<string, object>)hobj) h[p.Key.Trim()] = Convert.ToString(p.Value);
+        if (d.TryGetValue("hash", out hobj) && hobj is Dictionary<string, object> impronte)
+          foreach (var p in impronte) h[p.Key.Trim()] = Convert.ToString(p.Value);
         // Il file di prova EICAR è sempre "infetto", anche senza firme scaricate
         h["275a021bbfb6489e54d471899f7db9d1663fc695ec2fe2a2c4538aabf651fd0f"] = "EICAR-Test-File (file di prova, innocuo)";
         // Each table is replaced by a new instance rather than edited in place, so readers holding
@@ -82,7 +82,7 @@ namespace SeldeZa {
     static List<Dictionary<string, object>> Lista(Dictionary<string, object> d, string k) {
       var l = new List<Dictionary<string, object>>();
       object o;
-      if (d.TryGetValue(k, out o) && o is System.Collections.IEnumerable) foreach (var i in (System.Collections.IEnumerable)o) if (i is Dictionary<string, object>) l.Add((Dictionary<string, object>)i);
+      if (d.TryGetValue(k, out o) && o is System.Collections.IEnumerable e) foreach (var i in e) if (i is Dictionary<string, object> voce) l.Add(voce);
       return l;
     }
 

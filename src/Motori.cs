@@ -91,7 +91,6 @@ namespace SeldeZa {
       // Quick and full scans ignore the paths: a single null entry makes the loop run exactly once
       // with no -File argument.
       var lista = tipo == 3 ? percorsi.ToList() : new List<string> { null };
-      int n = 0;
       foreach (var p in lista) {
         if (l != null && l.Annulla) break;
         if (l != null && p != null) l.Msg = "Microsoft Defender controlla: " + p;
@@ -103,7 +102,6 @@ namespace SeldeZa {
         // hour per path.
         int code; string o = Cmd.Esegui(mp, arg, out code, tipo == 2 ? 6 * 3600000 : 3600000, null, Cmd.Oem);
         li.AddRange(LeggiDefender(o));
-        n++;
       }
       return li;
     }

@@ -36,9 +36,9 @@ namespace SeldeZa
             var sos = SospettiRecenti.Elenco();
             if (sos.Count > 0) aggiungi("sospetti", true, sos.Count + " file sospetti aspettano una tua decisione", "Decidi", "scansione?sospetti=1");
             var ultima = Scansione.Ultima() as Dictionary<string, object>;
-            object tr2;
-            if (ultima != null && ultima.TryGetValue("trovati", out tr2) && tr2 is ICollection && ((ICollection)tr2).Count > 0)
-                aggiungi("aperti", true, ((ICollection)tr2).Count + " minacce dell'ultima scansione non sono state risolte", "Risolvi", "scansione");
+            object trovati;
+            if (ultima != null && ultima.TryGetValue("trovati", out trovati) && trovati is ICollection aperti && aperti.Count > 0)
+                aggiungi("aperti", true, aperti.Count + " minacce dell'ultima scansione non sono state risolte", "Risolvi", "scansione");
             if (Imp.Leggi("nuovaVersione") != null) aggiungi("versione", false, "È disponibile la versione " + Imp.Leggi("nuovaVersione") + " del programma", "Scarica", "aggiornamenti");
 
             // Any serious problem means "rischio"; only minor ones give "attenzione"; none gives

@@ -258,7 +258,7 @@ namespace SeldeZa {
         }
 
         public static object Stato() => new {
-            attiva = Imp.Si("tempoReale", true), scaduta = Licenza.Scaduta(), inPausa = InPausa, pausaFino = InPausa ? pausaFino.ToString("HH:mm") : (string)null,
+            attiva = Imp.Si("tempoReale", true), scaduta = Licenza.Scaduta(), inPausa = InPausa, pausaFino = InPausa ? pausaFino.ToString("HH:mm") : null,
             usb = Imp.Si("usb", true), quarantenaAutomatica = Imp.Si("quarantenaAutomatica", true), controlloDownload = Imp.Si("controlloDownload", true),
             avvioWindows = Imp.Si("avvioWindows", false), menuContestuale = Imp.Si("menuContestuale", false), modalitaGioco = Imp.Si("modalitaGioco", false),
             cartelle = guardie.Select(g => g.Path).ToList(), controllati = Controllati, bloccati = Convert.ToInt64(Imp.Leggi("minacceBloccate") ?? 0L),

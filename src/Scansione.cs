@@ -358,7 +358,7 @@ namespace SeldeZa
             {
                 // Entries kept in memory are still Trovato objects. Entries read back from JSON
                 // are rebuilt field by field, and the type defaults to "file".
-                if (x is Trovato) { r.Add((Trovato)x); continue; }
+                if (x is Trovato t) { r.Add(t); continue; }
                 var m = x as Dictionary<string, object>;
                 if (m == null) continue;
                 var q = new Req(m);

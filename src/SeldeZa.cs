@@ -165,8 +165,8 @@ namespace SeldeZa
             object v;
             // Strings are excluded because they are themselves enumerable and would split into
             // characters; null items are dropped.
-            if (D.TryGetValue(k, out v) && v is System.Collections.IEnumerable && !(v is string))
-                foreach (object o in (System.Collections.IEnumerable)v)
+            if (D.TryGetValue(k, out v) && v is System.Collections.IEnumerable e && !(v is string))
+                foreach (object o in e)
                     if (o != null) r.Add(Convert.ToString(o));
             return r;
         }
