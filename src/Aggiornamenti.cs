@@ -17,7 +17,7 @@ namespace SeldeZa
     public static class Aggiornamenti
     {
         static string UrlAgg { get { return Convert.ToString(Imp.Leggi("urlAggiornamenti") ?? "https://aggiornamenti.example/antivirus/"); } }
-        const string Versione = "1.0.0";
+        const string Versione = App.Versione;
 
         // --- aggiornamento automatico: ogni 10 minuti controlla se è ora ---
         static Timer t;

@@ -182,7 +182,7 @@ namespace SeldeZa {
       l.Msg = "Cerco l'ultima versione di ClamAV…";
       string url;
       using (var w = new WebClient()) {
-        w.Headers["User-Agent"] = "SeldeZa/1.0.0";
+        w.Headers["User-Agent"] = "SeldeZa/" + App.Versione;
         string info = w.DownloadString(Convert.ToString(Imp.Leggi("urlClamAV") ?? "https://api.github.com/repos/Cisco-Talos/clamav/releases/latest"));
         var mt = Regex.Match(info, "\"browser_download_url\"\\s*:\\s*\"([^\"]+win\\.x64\\.zip)\"");
         if (!mt.Success) throw new Exception("Non trovo il pacchetto di ClamAV per Windows");
@@ -191,7 +191,7 @@ namespace SeldeZa {
       string zip = Path.Combine(App.DirDati, "clamav.zip");
       l.Msg = "Scarico ClamAV (motore aggiuntivo, circa 200 MB)…";
       using (var w = new WebClient()) {
-        w.Headers["User-Agent"] = "SeldeZa/1.0.0";
+        w.Headers["User-Agent"] = "SeldeZa/" + App.Versione;
         // The download fills the first 45% of the progress bar; the signature step starts at 50%.
         w.DownloadProgressChanged += (s, e) => l.Prog = e.ProgressPercentage / 100.0 * 0.45;
         w.DownloadFileTaskAsync(url, zip).Wait();

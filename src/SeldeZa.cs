@@ -477,7 +477,7 @@ namespace SeldeZa
                 // The token and brand data are injected into the served page at the boot marker,
                 // so the page must contain that marker text exactly or the interface starts
                 // without its token.
-                string boot = "<script>window.MIBEVO_LOCALE={t:'" + App.Token + "',v:'1.0.0',m:" + App.Json.Serialize(Marchio.Dati()) + "};</script>";
+                string boot = "<script>window.MIBEVO_LOCALE={t:'" + App.Token + "',v:'" + App.Versione + "',m:" + App.Json.Serialize(Marchio.Dati()) + "};</script>";
                 Invia(c, 200, "text/html; charset=utf-8", Encoding.UTF8.GetBytes(pagina.Replace("<!--MIBEVO-BOOT-->", boot)));
                 return;
             }
@@ -523,7 +523,7 @@ namespace SeldeZa
                     catch { }
                     return new
                     {
-                        admin = App.IsAdmin(), versione = "1.0.0", pc = Environment.MachineName,
+                        admin = App.IsAdmin(), versione = App.Versione, pc = Environment.MachineName,
                         utente = Environment.UserName, os = Sicurezza.NomeOs(), dati = App.DirDati, apri = apri,
                         marchio = Marchio.Dati()
                     };
