@@ -20,7 +20,7 @@ namespace SeldeZa
         const string Versione = App.Versione;
 
         // --- aggiornamento automatico: ogni 10 minuti controlla se è ora ---
-        static Timer t;
+        static Timer timer;
         /// <summary>
         /// Volatile so the timer thread and manual runs see the flag the moment another run sets
         /// it; Esegui checks and sets it under lkCorso, so of two runs starting together only one
@@ -32,7 +32,7 @@ namespace SeldeZa
         {
             // First tick after one minute, then every ten minutes; each tick only decides whether
             // the configured interval has passed since the last run.
-            t = new Timer(_ =>
+            timer = new Timer(_ =>
             {
                 try
                 {
@@ -112,7 +112,7 @@ namespace SeldeZa
                             c.DownloadString(UrlAgg + "manifest.json?v=" + Versione + "&t=" + DateTime.Now.Ticks));
                     var m = new Req(man);
                     Firme.Carica();
-                    string dom = "già aggiornate";
+                    string resoconto = "già aggiornate";
 
                     // 1) le firme MIBEVO
                     if (m.S("firme") != "" && m.S("versione") != Firme.Versione)
@@ -131,7 +131,7 @@ namespace SeldeZa
                         File.WriteAllBytes(Firme.FileFirme + ".tmp", buono);
                         if (File.Exists(Firme.FileFirme)) File.Delete(Firme.FileFirme);
                         File.Move(Firme.FileFirme + ".tmp", Firme.FileFirme);
-                        dom = "aggiornate alla " + m.S("versione");
+                        resoconto = "aggiornate alla " + m.S("versione");
                     }
                     l.Prog = .15;
 
@@ -154,13 +154,13 @@ namespace SeldeZa
                         // The version is written only after the list is in place, so a failed run
                         // leaves the old version and is retried next time.
                         File.WriteAllText(Firme.FileDomini + ".ver", m.S("dominiVersione"));
-                        dom += " · siti truffa " + m.S("dominiVersione");
+                        resoconto += " · siti truffa " + m.S("dominiVersione");
                     }
                     // Reloads so the next step and the final report use the files just installed.
                     Firme.Carica();
                     esito["mibevo"] = "ok";
                     Imp.Scrivi("aggMibevo", DateTime.Now.ToString("yyyy-MM-dd HH:mm"));
-                    l.Riga("Firme MIBEVO: " + dom);
+                    l.Riga("Firme MIBEVO: " + resoconto);
 
                     // 3) è uscita una versione nuova del programma?
                     string prog = m.S("programmaVersione");
@@ -262,7 +262,7 @@ namespace SeldeZa
                     data = Firme.Data,
                     virusCopiaEsatta = Firme.Hash.Count,
                     regole = Firme.Regole.Count + 7,
-                    postazzi = Firme.Pup.Count,
+                    pup = Firme.Pup.Count,
                     siti = Firme.Domini.Count,
                     dominiVersione = Firme.DominiVersione,
                     aggiornamento = Convert.ToString(Imp.Leggi("aggMibevo")),

@@ -55,29 +55,29 @@ namespace SeldeZa {
     /// </summary>
     public static Trovato Valuta(string path, string contesto = null) {
       FileInfo fi; try { fi = new FileInfo(path); if (!fi.Exists) return null; } catch { return null; }
-      string nome = fi.Name, ext = fi.Extension, basso = path.ToLowerInvariant();
+      string nome = fi.Name, ext = fi.Extension, minuscolo = path.ToLowerInvariant();
       var motivi = new List<string>(); int punti = 0;
       // --- posizione e nome del file ---
-      bool nelFinto = basso.StartsWith(Win + "\\");     // cartella di Windows
+      bool inWindows = minuscolo.StartsWith(Win + "\\");     // cartella di Windows
       // Matches only files under a "\temp\" folder or directly in the risky folder's root:
       // "...\appdata\roaming\x.exe" counts, a deeper subfolder does not.
-      bool aRischio = Rischio.Any(r => basso.StartsWith(r) && (basso.Contains("\\temp\\") || basso.Split('\\').Length <= r.Split('\\').Length)); // temp o radice di AppData
-      bool inAvvio = Avvio.Any(r => basso.StartsWith(r)) || contesto == "avvio";
-      bool eseguibile = Eseguibili.Contains(ext), script_ = Script.Contains(ext);
+      bool aRischio = Rischio.Any(r => minuscolo.StartsWith(r) && (minuscolo.Contains("\\temp\\") || minuscolo.Split('\\').Length <= r.Split('\\').Length)); // temp o radice di AppData
+      bool inAvvio = Avvio.Any(r => minuscolo.StartsWith(r)) || contesto == "avvio";
+      bool eseguibile = Eseguibili.Contains(ext), script = Script.Contains(ext);
       string senza = Path.GetFileNameWithoutExtension(nome).ToLowerInvariant();
 
-      if (eseguibile || script_) {
+      if (eseguibile || script) {
         if (Finte.Any(f => senza.EndsWith(f))) { punti += 75; motivi.Add("Doppia estensione: sembra un " + Path.GetExtension(senza).TrimStart('.').ToUpper() + " ma è un programma"); }
         // A right-to-left override character or six or more spaces before the final extension both
         // hide the true extension in Explorer.
         if (nome.Contains("\u202E") || Regex.IsMatch(nome, @"\s{6,}\.\w+$")) { punti += 60; motivi.Add("Nome costruito per nascondere l'estensione vera"); }
       }
-      if (eseguibile && Firme.NomiSistema.Contains(nome) && !nelFinto) { punti += 70; motivi.Add("Ha il nome di un file di Windows (" + nome + ") ma si trova fuori dalla cartella di Windows"); }
+      if (eseguibile && Firme.NomiSistema.Contains(nome) && !inWindows) { punti += 70; motivi.Add("Ha il nome di un file di Windows (" + nome + ") ma si trova fuori dalla cartella di Windows"); }
       if (ext.Equals(".scr", StringComparison.OrdinalIgnoreCase) || ext.Equals(".pif", StringComparison.OrdinalIgnoreCase))
-        if (!nelFinto) { punti += 35; motivi.Add("File " + ext + ": formato usato quasi solo dai virus"); }
+        if (!inWindows) { punti += 35; motivi.Add("File " + ext + ": formato usato quasi solo dai virus"); }
       // The signature check, which can be slow, runs only for executables outside Windows in
       // risky, startup or process locations.
-      if (eseguibile && !nelFinto && (aRischio || inAvvio || contesto == "processo")) {
+      if (eseguibile && !inWindows && (aRischio || inAvvio || contesto == "processo")) {
         var fx = Firma.Verifica(path);
         if (!fx.Valida) {
           if (inAvvio) { punti += 30; motivi.Add("Parte con Windows ma non ha una firma digitale valida"); }
@@ -85,21 +85,21 @@ namespace SeldeZa {
         }
       }
       try {
-        if ((eseguibile || script_) && !nelFinto && (fi.Attributes & FileAttributes.Hidden) != 0 && (fi.Attributes & FileAttributes.System) != 0) { punti += 20; motivi.Add("File nascosto e marcato come file di sistema"); }
+        if ((eseguibile || script) && !inWindows && (fi.Attributes & FileAttributes.Hidden) != 0 && (fi.Attributes & FileAttributes.System) != 0) { punti += 20; motivi.Add("File nascosto e marcato come file di sistema"); }
       } catch { }
-      if (script_ && inAvvio && !ext.Equals(".lnk", StringComparison.OrdinalIgnoreCase)) { punti += 30; motivi.Add("Script che parte da solo con Windows"); }
+      if (script && inAvvio && !ext.Equals(".lnk", StringComparison.OrdinalIgnoreCase)) { punti += 30; motivi.Add("Script che parte da solo con Windows"); }
 
       // --- contenuto ---
-      if ((script_ || ext.Equals(".lnk", StringComparison.OrdinalIgnoreCase)) && fi.Length < 4 * 1024 * 1024) {
+      if ((script || ext.Equals(".lnk", StringComparison.OrdinalIgnoreCase)) && fi.Length < 4 * 1024 * 1024) {
         // An unreadable file gives an empty string, so no rule can match.
         string testo = LeggiTesto(path, fi.Length);
         foreach (var r in Firme.Regole.Concat(RegoleBase)) {
           var reg = new Req(r);
           var estr = reg.L("est"); if (estr.Count > 0 && !estr.Any(x => x.Equals(ext, StringComparison.OrdinalIgnoreCase))) continue;
-          var mostre = reg.L("testo"); if (mostre.Count == 0) continue;
+          var parole = reg.L("testo"); if (parole.Count == 0) continue;
           bool tutti = reg.B("tutti");
-          bool colpita = tutti ? mostre.All(w => testo.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0)
-                                : mostre.Any(w => testo.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0);
+          bool colpita = tutti ? parole.All(w => testo.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0)
+                                : parole.Any(w => testo.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0);
           // A rule without "punti" counts 30.
           if (colpita) { punti += (int)reg.N("punti", 30); motivi.Add(reg.S("nome", "")); }
         }

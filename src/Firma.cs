@@ -13,7 +13,7 @@ namespace SeldeZa {
 
     [DllImport("wintrust.dll", CharSet=CharSet.Unicode)]
     static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid action, IntPtr data);
-    static readonly Guid V2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+    static readonly Guid WINTRUST_ACTION_GENERIC_VERIFY_V2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
 
     struct WINTRUST_DATA {
       public uint cbStruct; public IntPtr pPolicyCallbackData; public IntPtr pSIPClientData;
@@ -35,7 +35,7 @@ namespace SeldeZa {
         // dwUIChoice 2 is no UI, dwUnionChoice 1 is file info, no revocation check.
         var d = new WINTRUST_DATA { cbStruct = (uint)Marshal.SizeOf(typeof(WINTRUST_DATA)), dwUIChoice = 2, fdwRevocationChecks = 0, dwUnionChoice = 1, pFile = pi, dwStateAction = 0, dwProvFlags = 0x00001000 };
         IntPtr pd = Marshal.AllocHGlobal(Marshal.SizeOf(d)); Marshal.StructureToPtr(d, pd, false);
-        try { e.Valida = WinVerifyTrust(IntPtr.Zero, V2, pd) == 0; }
+        try { e.Valida = WinVerifyTrust(IntPtr.Zero, WINTRUST_ACTION_GENERIC_VERIFY_V2, pd) == 0; }
         finally { Marshal.FreeHGlobal(pd); Marshal.DestroyStructure(pi, typeof(WINTRUST_FILE_INFO)); Marshal.FreeHGlobal(pi); }
         if (e.Valida) {
           try { var c = X509Certificate.CreateFromSignedFile(path);

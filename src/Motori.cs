@@ -117,7 +117,7 @@ namespace SeldeZa {
           string path = f.Groups[2].Value.Trim();
           // For an item inside an archive, only the part before "->" is kept, so that the size is
           // read from the container file on disk.
-          int lk = path.IndexOf("->", StringComparison.Ordinal); if (lk > 0) path = path.Substring(0, lk);
+          int freccia = path.IndexOf("->", StringComparison.Ordinal); if (freccia > 0) path = path.Substring(0, freccia);
           // Each file is reported only once, even when Defender lists it under several threats;
           // the first threat name seen is the one kept.
           if (!li.Any(x => x.File.Equals(path, StringComparison.OrdinalIgnoreCase))) { long b = 0; try { b = new FileInfo(path).Length; } catch {}

@@ -16,14 +16,14 @@ namespace SeldeZa {
         /// or matched as-is; the same Copia call both encodes and decodes, since XOR twice restores
         /// the bytes.
         /// </summary>
-        const byte K = 0x5A;
+        const byte Chiave = 0x5A;
         static void Copia(string da, string a) {
             // The source is opened with ReadWrite and Delete sharing so the copy still works while
             // another process holds the file open.
             using (var sa = new FileStream(da, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
             using (var sb = new FileStream(a, FileMode.Create, FileAccess.Write)) {
                 var b = new byte[65536]; int n;
-                while ((n = sa.Read(b, 0, b.Length)) > 0) { for (var i = 0; i < n; i++) b[i] ^= K; sb.Write(b, 0, n); }
+                while ((n = sa.Read(b, 0, b.Length)) > 0) { for (var i = 0; i < n; i++) b[i] ^= Chiave; sb.Write(b, 0, n); }
             }
         }
         static void FermaProcessi(string path) {

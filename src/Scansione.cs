@@ -20,7 +20,7 @@ namespace SeldeZa
 
         // ---------- ciò che si controlla: percorsi, non impronte ----------
 
-        static string U(Environment.SpecialFolder f)
+        static string Cartella(Environment.SpecialFolder f)
         {
             try { return Environment.GetFolderPath(f); } catch { return null; }
         }
@@ -50,18 +50,18 @@ namespace SeldeZa
         {
             var r = new List<string> {
                 Download,
-                U(Environment.SpecialFolder.DesktopDirectory),
+                Cartella(Environment.SpecialFolder.DesktopDirectory),
                 Path.GetTempPath(),
-                U(Environment.SpecialFolder.Startup),
-                U(Environment.SpecialFolder.CommonStartup),
-                U(Environment.SpecialFolder.ApplicationData),
-                U(Environment.SpecialFolder.LocalApplicationData),
+                Cartella(Environment.SpecialFolder.Startup),
+                Cartella(Environment.SpecialFolder.CommonStartup),
+                Cartella(Environment.SpecialFolder.ApplicationData),
+                Cartella(Environment.SpecialFolder.LocalApplicationData),
                 Environment.GetEnvironmentVariable("PUBLIC"),
-                U(Environment.SpecialFolder.CommonApplicationData),
-                Path.Combine(U(Environment.SpecialFolder.Windows) ?? @"C:\Windows", "Temp")
+                Cartella(Environment.SpecialFolder.CommonApplicationData),
+                Path.Combine(Cartella(Environment.SpecialFolder.Windows) ?? @"C:\Windows", "Temp")
             };
             // Missing folders and duplicates are removed. Desktop or AppData can resolve to the
-            // same path as another entry, and a null from U would otherwise reach
+            // same path as another entry, and a null from Cartella would otherwise reach
             // Directory.Exists.
             return r.Where(x => !string.IsNullOrEmpty(x) && Directory.Exists(x))
                     .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
@@ -162,11 +162,11 @@ namespace SeldeZa
                 {
                     // Downloads and Desktop get one more level of depth than the other quick
                     // folders.
-                    bool scarichiOUfficio = c.Equals(Download, StringComparison.OrdinalIgnoreCase) || c.Equals(U(Environment.SpecialFolder.DesktopDirectory), StringComparison.OrdinalIgnoreCase);
+                    bool scarichiOUfficio = c.Equals(Download, StringComparison.OrdinalIgnoreCase) || c.Equals(Cartella(Environment.SpecialFolder.DesktopDirectory), StringComparison.OrdinalIgnoreCase);
                     Elenca(c, file, scarichiOUfficio ? 3 : 2, true, l, visti);
                 }
                 // Either entry can be null. The quick Defender pass keeps only entries that exist.
-                bersagli.Add(Download); bersagli.Add(U(Environment.SpecialFolder.DesktopDirectory));
+                bersagli.Add(Download); bersagli.Add(Cartella(Environment.SpecialFolder.DesktopDirectory));
             }
             else if (tipo == "completa")
             {
@@ -438,20 +438,20 @@ namespace SeldeZa
     /// quando lo trova, lo legge, lo cancella e ne mostra l'avviso.</summary>
     public static class Notifica
     {
-        static string F { get { return Path.Combine(App.DirDati, "notifica.json"); } }
+        static string FileNotifica { get { return Path.Combine(App.DirDati, "notifica.json"); } }
         public static void Scrivi(string titolo, string testo, string pagina)
         {
-            try { File.WriteAllText(F, App.Json.Serialize(new { titolo, testo, pagina }), Encoding.UTF8); } catch { }
+            try { File.WriteAllText(FileNotifica, App.Json.Serialize(new { titolo, testo, pagina }), Encoding.UTF8); } catch { }
         }
         public static void Controlla()
         {
             try
             {
-                if (!File.Exists(F)) return;
-                var d = new Req(App.Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(F, Encoding.UTF8)));
+                if (!File.Exists(FileNotifica)) return;
+                var d = new Req(App.Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(FileNotifica, Encoding.UTF8)));
                 // The file is deleted before the alert is shown, so a failing alert is not
                 // repeated on the next check.
-                File.Delete(F);
+                File.Delete(FileNotifica);
                 Tray.Avviso(d.S("titolo"), d.S("testo"), true, d.S("pagina"));
             }
             catch { }

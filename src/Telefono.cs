@@ -183,7 +183,7 @@ namespace SeldeZa
                 // not from a listed store is reported even with no other reason. Store apps appear
                 // only when they hold a special privilege or are on the known list.
                 if (punti >= 20)
-                    sospette.Add(new { pkg = pkg, amazon = daStore, punti = Math.Min(100, punti),
+                    sospette.Add(new { pkg = pkg, daStore = daStore, punti = Math.Min(100, punti),
                         livello = punti >= 70 ? "alto" : (punti >= 40 ? "medio" : "basso"), motivi = motivi,
                         bloccata = admin.Contains(pkg) });
             }

@@ -12,26 +12,26 @@ namespace SeldeZa
 {
     public static class SospettiRecenti
     {
-        static readonly List<Trovato> l = new List<Trovato>();
+        static readonly List<Trovato> sospetti = new List<Trovato>();
         public static void Aggiungi(Trovato t)
         {
-            lock (l)
+            lock (sospetti)
             {
                 // A file appears at most once, compared case-insensitively. The newest entry goes
                 // to the front and the list is capped at 50 by dropping the oldest.
-                l.RemoveAll(x => x.File.Equals(t.File, StringComparison.OrdinalIgnoreCase));
-                l.Insert(0, t);
-                if (l.Count > 50) l.RemoveAt(50);
+                sospetti.RemoveAll(x => x.File.Equals(t.File, StringComparison.OrdinalIgnoreCase));
+                sospetti.Insert(0, t);
+                if (sospetti.Count > 50) sospetti.RemoveAt(50);
             }
         }
         public static List<Trovato> Elenco()
         {
-            lock (l)
+            lock (sospetti)
             {
                 // Entries whose file no longer exists are pruned on read, and a copy is returned
                 // so callers never touch the locked list.
-                l.RemoveAll(x => !File.Exists(x.File));
-                return l.ToList();
+                sospetti.RemoveAll(x => !File.Exists(x.File));
+                return sospetti.ToList();
             }
         }
         public static object Agisci(List<string> ids, string azione)
@@ -39,7 +39,7 @@ namespace SeldeZa
             List<Trovato> da;
             // The selection is copied under the lock. The slow quarantine and exception work then
             // runs outside it, and each item is removed one at a time only after it succeeds.
-            lock (l) da = l.Where(x => ids.Contains(x.Id)).ToList();
+            lock (sospetti) da = sospetti.Where(x => ids.Contains(x.Id)).ToList();
             int fatti = 0; List<string> err = new List<string>();
             foreach (var t in da)
             {
@@ -54,7 +54,7 @@ namespace SeldeZa
                         // the path otherwise.
                         var ex = Imp.Lista("eccezioni"); ex.Add(t.Sha256 ?? t.File); Imp.Scrivi("eccezioni", ex.Distinct().ToList());
                     }
-                    lock (l) l.Remove(t);
+                    lock (sospetti) sospetti.Remove(t);
                     fatti++;
                 }
                 catch (Exception e) { err.Add(e.Message); }
@@ -65,7 +65,7 @@ namespace SeldeZa
 
     public static class Ransomware
     {
-        static readonly List<FileSystemWatcher> g = new List<FileSystemWatcher>();
+        static readonly List<FileSystemWatcher> guardie = new List<FileSystemWatcher>();
         static readonly ConcurrentQueue<DateTime> modifiche = new ConcurrentQueue<DateTime>();
         static DateTime ultimoAllarme = DateTime.MinValue;
         static readonly object lkAllarme = new object();
@@ -74,10 +74,10 @@ namespace SeldeZa
         {
             // The whole rebuild happens under this lock. The old watchers are always disposed
             // first, so repeated calls never stack duplicate watchers.
-            lock (g)
+            lock (guardie)
             {
-                foreach (var w in g) { try { w.Dispose(); } catch { } }
-                g.Clear();
+                foreach (var w in guardie) { try { w.Dispose(); } catch { } }
+                guardie.Clear();
                 // When protection is off or the "ransomware" setting is false, the method returns
                 // with no watchers at all.
                 if (!on || !Imp.Si("ransomware", true)) return;
@@ -87,7 +87,7 @@ namespace SeldeZa
                     var w = new FileSystemWatcher(DirEsca) { NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.Size | NotifyFilters.FileName };
                     FileSystemEventHandler h = delegate(object s, FileSystemEventArgs e) { Allarme("Un programma ha modificato i file esca: " + e.Name); };
                     w.Changed += h; w.Deleted += h; w.Renamed += delegate(object s, RenamedEventArgs e) { Allarme("Un programma ha rinominato i file esca: " + e.OldName + " → " + e.Name); };
-                    w.EnableRaisingEvents = true; g.Add(w);
+                    w.EnableRaisingEvents = true; guardie.Add(w);
                 }
                 catch (Exception e) { App.Log("Guardia esca: " + e.Message); }
                 foreach (string dir in Cartelle())
@@ -111,7 +111,7 @@ namespace SeldeZa
                             DateTime t; while (modifiche.TryPeek(out t) && (DateTime.Now - t).TotalSeconds > 20) modifiche.TryDequeue(out t);
                             if (modifiche.Count >= 25) Allarme("Molti file rinominati con un'estensione sconosciuta (" + ext + ") in pochi secondi, in " + dir);
                         };
-                        w.EnableRaisingEvents = true; g.Add(w);
+                        w.EnableRaisingEvents = true; guardie.Add(w);
                     }
                     catch { }
                 }
@@ -279,7 +279,7 @@ namespace SeldeZa
         // file hosts: chi ci scrive dentro tiene in pugno la navigazione sicura dello stesso PC
         public static List<string> HostsModificato()
         {
-            var name = new List<string>();
+            var modificate = new List<string>();
             try
             {
                 string f = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "drivers\\etc\\hosts");
@@ -287,19 +287,19 @@ namespace SeldeZa
                 {
                     string riga = r.Trim();
                     if (riga.Length == 0 || riga.StartsWith("#")) continue;
-                    var P = Regex.Split(riga, "\\s+"); if (P.Length < 2) continue;
+                    var parti = Regex.Split(riga, "\\s+"); if (parti.Length < 2) continue;
                     // Loopback and null-route lines are reported only when they target a security
                     // site. Any line pointing elsewhere is always reported as tampering.
-                    if (P[0] == "127.0.0.1" || P[0] == "0.0.0.0" || P[0] == "::1")
+                    if (parti[0] == "127.0.0.1" || parti[0] == "0.0.0.0" || parti[0] == "::1")
                     {
-                        if (Regex.IsMatch(P[1], "(microsoft|windowsupdate|defender|avast|kaspersky|bitdefender|eset|norton|malwarebytes|clamav)", RegexOptions.IgnoreCase)) name.Add(riga + "  (blocca un sito di sicurezza)");
+                        if (Regex.IsMatch(parti[1], "(microsoft|windowsupdate|defender|avast|kaspersky|bitdefender|eset|norton|malwarebytes|clamav)", RegexOptions.IgnoreCase)) modificate.Add(riga + "  (blocca un sito di sicurezza)");
                         continue;
                     }
-                    name.Add(riga);
+                    modificate.Add(riga);
                 }
             }
             catch { }
-            return name;
+            return modificate;
         }
 
         static readonly string[] Marchi = { "paypal", "poste", "posteitaliane", "bancoposta", "intesasanpaolo", "intesa", "unicredit", "bper", "fineco", "mediolanum", "bnl", "nexi", "satispay", "hype", "amazon", "apple", "icloud", "microsoft", "outlook", "office365", "netflix", "inps", "agenziaentrate", "dhl", "brt", "gls", "sda", "ups", "fedex", "facebook", "instagram", "whatsapp", "google", "aruba", "enel", "tim", "vodafone", "windtre", "iliad", "spid", "postepay", "credem", "bancobpm", "mps", "chebanca", "revolut", "binance", "coinbase", "ebay", "subito", "vinted" };
